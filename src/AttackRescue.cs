@@ -31,6 +31,7 @@ namespace AttackRescue {
         private RescueHud hud;
         private bool downedPose, deathAcknowledged, mustRelease;
         private float holdTime;
+        private long externalDeathEpisode;
         /// <summary>
         /// Runs from 0 to 1 over the 3-second hold. It drives the 260-unit give-up bar.
         /// </summary>
@@ -158,6 +159,8 @@ namespace AttackRescue {
                 if (p.IsDead() && !deathAcknowledged) { deathAcknowledged = true; Net.Send(Request.DeathAck); }
                 return;
             }
+            // A death the rescue did not cause ends the fall on the server, once per episode.
+            if (p.IsDead() && s.Phase == RescuePhase.Downed) { if (externalDeathEpisode != s.Episode) { externalDeathEpisode = s.Episode; Net.Send(Request.ExternalDeath); } return; }
             if (Downed(p)) {
                 // The downed setup runs once per fall: detach, drop doodad control, stop the
                 // current attack, clear any old emote, then start "rest".
