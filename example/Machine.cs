@@ -197,7 +197,7 @@ namespace Example {
             if (player) {
                 string emote = player.m_animator.GetBool("emote_rest") ? "rest" : player.m_animator.GetBool("emote_sit") ? "sit" : "none";
                 lines.Add(FormattableString.Invariant($"player {player.GetPlayerName()}: health {player.GetHealth():0.#}/{player.GetMaxHealth():0.#}, {(player.IsDead() ? "dead" : "alive")}, at {player.transform.position}, emote {emote}"));
-                lines.Add("keys: " + string.Join(" ", Input.held.Where(k => Input.GetKey(k))));
+                lines.Add("keys: " + string.Join(" ", Input.held.Where(k => Input.GetKey(k)).Select(k => k.ToString()).OrderBy(k => k)));
                 lines.Add("buttons: " + string.Join(" ", ZInput.m_bindings.Keys.Where(ZInput.GetButton)));
             } else lines.Add(ZNet.instance ? "no player" : "in the main menu");
             if (Menu.IsVisible()) lines.Add("menu open");
