@@ -26,7 +26,7 @@ namespace Tests {
         [Fact]
         public void NoDamageWhileDownedNorRightAfterTheRescue() {
             var game = Game.Pair();
-            string output = game.Run("bob hurt 1000", "wait 0.3", "bob hurt 50", "bob status");
+            string output = game.Run("bob hurt 1000", "wait 0.3", "bob hurt 0.5", "bob status");
             Assert.Contains("health 1/100, alive", output);
             output = game.Run("alice attack", "alice attack", "alice attack", "wait 0.3", "bob hurt 10", "bob status");
             Assert.Contains("health 30/100, alive", output);

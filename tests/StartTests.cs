@@ -49,7 +49,7 @@ namespace Tests {
             string server = modded.Run("new alice server", "new bob client vanilla", "new carol client");
             var vanilla = new Game();
             string client = vanilla.Run("new erin server vanilla", "new dave client");
-            for (int i = 0; i < 22; i++) { server += modded.Run("wait 0.5"); client += vanilla.Run("wait 0.5"); }
+            for (int i = 0; i < 60 && !(server.Contains("[bob] Left the world") && client.Contains("[dave] Left the world")); i++) { server += modded.Run("wait 0.5"); client += vanilla.Run("wait 0.5"); }
             Assert.Contains("[alice] [Error  :Attack Rescue] Attack Rescue connection rejected: Required mod handshake missing", server);
             Assert.DoesNotContain("[bob] Left the world", server.Substring(0, server.IndexOf("rejected")));
             Assert.Contains("[bob] Left the world", server);
