@@ -189,7 +189,7 @@ public class Chat {
     public bool HasFocus() { return m_focused; }
 }
 public static class Utils {
-    public static Camera GetMainCamera() { Camera camera = UnityEngine.Object.FindObjectsOfType<Camera>().FirstOrDefault(); return camera; }
+    public static Camera GetMainCamera() { return UnityEngine.Object.FindObjectsOfType<Camera>().FirstOrDefault(); }
 }
 
 public static class ZInput {

@@ -115,7 +115,7 @@ namespace UnityEngine {
         public static void Log(object message) { Sink(message.ToString()); }
     }
 
-    public enum KeyCode { None, Tab, Escape, Space, A, D, E, Q, S, W, Mouse0, Mouse1, JoystickButton0, JoystickButton6, JoystickButton7 }
+    public enum KeyCode { None, Tab, Escape, Space, E, Q, W, Mouse0, JoystickButton0, JoystickButton6, JoystickButton7 }
     public static class Input {
         public static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         private static HashSet<KeyCode> lastFrame = new HashSet<KeyCode>();
@@ -240,7 +240,7 @@ namespace UnityEngine {
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) { return new Font { name = fontnames[0] }; }
     }
 
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Bool = 4, Trigger = 9 }
     public sealed class AnimatorControllerParameter {
         public string name;
         public AnimatorControllerParameterType type;
@@ -287,7 +287,7 @@ namespace UnityEngine.UI {
         public RectTransform rectTransform { get { return (RectTransform)transform; } }
     }
     public sealed class Image : Graphic {
-        public enum Type { Simple, Filled }
+        public enum Type { Filled = 3 }
         public enum FillMethod { Radial360 }
         public enum Origin360 { Bottom, Right, Top, Left }
         public Sprite sprite;
