@@ -21,7 +21,6 @@ namespace Example {
         private readonly string name, kind;
         private readonly long uid, playerId;
         private readonly StringBuilder output = new StringBuilder();
-        private readonly string[] words;
         private int port, clicks;
         private uint lastZDO;
         private bool clicking;
@@ -30,7 +29,7 @@ namespace Example {
         public static Func<string, string> Start(string root, string[] words) { return new Machine(root, words).Command; }
 
         private Machine(string root, string[] words) {
-            name = words[0]; kind = words[1]; this.words = words;
+            name = words[0]; kind = words[1];
             uid = StableId("session " + name); playerId = StableId("player " + name);
             UnityEngine.Debug.Sink = line => output.Append('[').Append(name).Append("] ").Append(line).Append('\n');
             Paths.ConfigPath = Path.Combine(root, name, "BepInEx", "config");
