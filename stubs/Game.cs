@@ -300,7 +300,7 @@ public class ZRpc {
     private readonly Socket m_socket;
     private readonly Dictionary<string, Action<ZRpc, object>> m_functions = new Dictionary<string, Action<ZRpc, object>>();
     private readonly List<byte> m_received = new List<byte>();
-    public bool m_closed;
+    private bool m_closed;
     public ZRpc(Socket socket) { m_socket = socket; m_socket.NoDelay = true; }
     public void Register<T>(string name, Action<ZRpc, T> f) { m_functions[name] = (rpc, arg) => f(rpc, (T)arg); }
     public void Invoke(string method, params object[] parameters) {
