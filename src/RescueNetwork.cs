@@ -83,6 +83,8 @@ namespace AttackRescue {
      // The new client gets every loaded state. Only its own is flagged as bind, and that flag is
      // what sets Bound on its side.
      foreach(var item in authoritative.Values)SendState(c.Peer.m_rpc,item,item.PlayerId==id);
+     // A state read back from the file reaches the server's own view and the other peers here, as Commit would.
+     ApplySnapshot(state.Encode(),now,false); foreach(var o in connections.Values.ToArray()) if(o!=c&&o.Verified&&o.Peer.IsReady())SendState(o.Peer.m_rpc,state,false);
     } else {
      EffectiveRules=Plugin.Instance.Rules();
      ApplySnapshot(state.Encode(),now,true);

@@ -412,7 +412,7 @@ public class ZNet : MonoBehaviour {
         player.transform.position = position;
     }
     public void Disconnect(ZNetPeer peer) {
-        peer.m_rpc.Close(); m_peers.Remove(peer);
+        if (!m_peers.Remove(peer)) return; peer.m_rpc.Close();
         Player player;
         if (m_remotePlayers.TryGetValue(peer.m_uid, out player)) { ZDOMan.instance.DestroyZDO(player.m_nview.GetZDO()); Destroy(player.gameObject); m_remotePlayers.Remove(peer.m_uid); }
     }

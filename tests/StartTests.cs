@@ -58,6 +58,7 @@ namespace Tests {
             Assert.Contains("[carol] [Info   :Attack Rescue] Rescue state synchronized; player controls released.", server);
             Assert.DoesNotContain("[carol] Left the world", server);
             Assert.Contains("[dave] [Error  :Attack Rescue] Attack Rescue connection rejected: Required mod handshake missing", client);
+            Assert.DoesNotContain("] error:", server + client);
             client = vanilla.Run("dave status");
             Assert.Contains("in the main menu", client);
             Assert.Contains("box: Attack Rescue: install the same version on every client and server.", client);

@@ -13,6 +13,7 @@ namespace Tests {
             string output = game.Run("wait 0.1", "bob status");
             Assert.Contains("hud: FALLEN", output);
             Assert.Matches(@"hud: Death in 1[4-7]s\n", output);
+            Assert.Contains("gauge bob", game.Run("alice status"));
             game.Run("alice stop");
             string[] files = Directory.GetFiles(Path.Combine(game.Root, "alice", "BepInEx", "config", "AttackRescue"), "*.bin", SearchOption.AllDirectories);
             Assert.Equal(2, files.Length);
