@@ -163,13 +163,13 @@ namespace AttackRescue {
             if (p.IsDead() && s.Phase == RescuePhase.Downed) { if (externalDeathEpisode != s.Episode) { externalDeathEpisode = s.Episode; Net.Send(Request.ExternalDeath); } return; }
             if (Downed(p)) {
                 // The downed setup runs once per fall: detach, drop doodad control, stop the
-                // current attack, clear any old emote, then start "rest".
+                // current attack, clear any old emote, then start "rest"; a refused emote does not rerun it.
                 if (!downedPose) {
                     p.AttachStop(); p.StopDoodadControl();
                     Attack attack = AttackField.GetValue(p) as Attack;
                     if (attack != null) { AccessTools.Method(typeof(Attack), "Stop").Invoke(attack, null); AttackField.SetValue(p, null); }
                     StopDownedPose(p);
-                    p.SetMoveDir(Vector3.zero); p.StopMovement(); downedPose = p.StartEmote("rest", true); mustRelease = true;
+                    p.SetMoveDir(Vector3.zero); p.StopMovement(); p.StartEmote("rest", true); downedPose = true; mustRelease = true;
                 }
                 // Every downed frame the player is pinned at 1 HP with no movement.
                 p.SetHealth(1f); p.SetMoveDir(Vector3.zero); p.StopMovement();
