@@ -13,7 +13,7 @@ using UnityEngine.UI;
 namespace AttackRescue {
     [BepInPlugin(Id, "Attack Rescue", Version)]
     [BepInDependency("balrond.astafaraios.BalrondSecondChance", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("CaptainSkillTree.SkillTreeMod", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(CaptainCompatibility.Id, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin {
         public const string Id = "local.valheim.attackrescue", Version = "1.0.5";
         internal static Plugin Instance;
@@ -63,7 +63,7 @@ namespace AttackRescue {
                 DownedInputGuard.Install(harmony);
                 CaptainCompatibility.Install(harmony);
                 Active = true; hud = gameObject.AddComponent<RescueHud>();
-                Logger.LogInfo("Attack Rescue 1.0.5 ready. Server and all clients must install the same version.");
+                Logger.LogInfo("Attack Rescue " + Version + " ready. Server and all clients must install the same version.");
             } catch (Exception exception) {
                 // Removes any patches already applied so a partial install does not stay active.
                 if (harmony != null) harmony.UnpatchSelf();

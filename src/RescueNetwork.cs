@@ -9,8 +9,8 @@ namespace AttackRescue {
   internal bool SyncDelayed=>boundPlayer&&!Bound&&Time.realtimeSinceStartup-bindStarted>=15f;
   internal static double UtcNow=>(DateTime.UtcNow-new DateTime(1970,1,1)).TotalSeconds; internal double Now=>UtcNow+clockOffset; internal bool IsServer=>ZNet.instance && ZNet.instance.IsServer();
   internal void NewConnection(ZNetPeer peer){ EnsureSession(); connections[peer.m_rpc]=new Connection{Peer=peer}; peer.m_rpc.Register<string>(Hello,ReceiveHello); peer.m_rpc.Register<ZPackage>(Command,ReceiveCommand); peer.m_rpc.Register<ZPackage>(Snapshot,ReceiveSnapshot); peer.m_rpc.Register<ZPackage>(Config,ReceiveConfig); }
-  internal void SendHello(ZNetPeer peer){ peer.m_rpc.Invoke(Hello,new object[]{"1.0.5"}); }
-  void ReceiveHello(ZRpc rpc,string version){ Connection c; if(!connections.TryGetValue(rpc,out c))return; if(version!="1.0.5"){ Reject(c,"Version mismatch: "+version); return; } c.Verified=true; Plugin.Log.LogInfo("Rescue version handshake accepted: "+version); if(c.PendingPeerInfo!=null){ var pending=c.PendingPeerInfo; c.PendingPeerInfo=null; AccessTools.Method(typeof(ZNet),"RPC_PeerInfo").Invoke(ZNet.instance,new object[]{rpc,pending}); } }
+  internal void SendHello(ZNetPeer peer){ peer.m_rpc.Invoke(Hello,new object[]{Plugin.Version}); }
+  void ReceiveHello(ZRpc rpc,string version){ Connection c; if(!connections.TryGetValue(rpc,out c))return; if(version!=Plugin.Version){ Reject(c,"Version mismatch: "+version); return; } c.Verified=true; Plugin.Log.LogInfo("Rescue version handshake accepted: "+version); if(c.PendingPeerInfo!=null){ var pending=c.PendingPeerInfo; c.PendingPeerInfo=null; AccessTools.Method(typeof(ZNet),"RPC_PeerInfo").Invoke(ZNet.instance,new object[]{rpc,pending}); } }
   /// <summary>
   /// Peer info from a connection that has not passed the version handshake is held back as a copy.
   /// ReceiveHello replays it through RPC_PeerInfo once the hello is accepted.
