@@ -126,10 +126,9 @@ namespace AttackRescue {
             // Without a bound, working link, the player stays alive at 1 HP and no fall is
             // requested.
             if (!Net.Bound || Net.Failed) return false;
-            var s = Net.For(p);
             // PendingDown stops duplicate Down requests until the server answers. While
             // ImmuneUntil is still ahead, the player just survives at 1 HP without falling.
-            if (!PendingDown && s != null && s.Phase == RescuePhase.Alive && s.ImmuneUntil <= Net.Now) { PendingDown = true; Net.Send(Request.Down); }
+            if (!PendingDown && rescueState != null && rescueState.Phase == RescuePhase.Alive && rescueState.ImmuneUntil <= Net.Now) { PendingDown = true; Net.Send(Request.Down); }
             return false; }
         internal void StateChanged(RescueState before, RescueState after) {
             // Any state update from the server ends the pending Down request.
@@ -353,13 +352,13 @@ namespace AttackRescue {
             foreach (var gauge in gauges.Values) gauge.Root.gameObject.SetActive(false);
             if (camera != null) foreach (Player other in Player.GetAllPlayers()) {
                 if (other == null || other == player || !Plugin.Downed(other) || Vector3.Distance(player.transform.position, other.transform.position) > 100) continue;
-                Vector3 p2 = camera.WorldToScreenPoint(other.transform.position + Vector3.up * 2.1f);
+                Vector3 screenPoint = camera.WorldToScreenPoint(other.transform.position + Vector3.up * 2.1f);
                 // z <= 0 means behind the camera.
-                if (p2.z <= 0 || p2.x < 0 || p2.x > Screen.width || p2.y < 0 || p2.y > Screen.height) continue;
+                if (screenPoint.z <= 0 || screenPoint.x < 0 || screenPoint.x > Screen.width || screenPoint.y < 0 || screenPoint.y > Screen.height) continue;
                 long id = other.GetPlayerID(); Gauge g;
                 if (!gauges.TryGetValue(id, out g)) { g = CreateGauge(root, 72); gauges.Add(id, g); }
                 // A null camera is correct for a ScreenSpaceOverlay canvas.
-                Vector2 point; RectTransformUtility.ScreenPointToLocalPointInRectangle(root, p2, null, out point); g.Root.anchoredPosition = point;
+                Vector2 point; RectTransformUtility.ScreenPointToLocalPointInRectangle(root, screenPoint, null, out point); g.Root.anchoredPosition = point;
                 g.Root.localScale = Vector3.one * scale; g.Root.gameObject.SetActive(true); g.Name.text = other.GetPlayerName(); UpdateGauge(g, p.Net.For(other));
             }
             if (Time.unscaledTime > nextCleanup) {

@@ -101,10 +101,10 @@ namespace AttackRescue {
      // A hit counts only from a living attacker on someone else, and only on a target already
      // loaded on the server and currently downed.
      if(state.Phase!=RescuePhase.Alive||id==target||token==null||token.Length>96)return;
-     RescueState dead; if(!authoritative.TryGetValue(target,out dead)||dead.Phase!=RescuePhase.Downed)return;
+     RescueState downed; if(!authoritative.TryGetValue(target,out downed)||downed.Phase!=RescuePhase.Downed)return;
      // Distance is measured on server-side positions: 12 units for melee, 250 for ranged.
      Vector3 a,b; if(!Position(id,out a)||!Position(target,out b)||Vector3.Distance(a,b)>(ranged?250f:12f))return;
-     if(dead.Hit(now,episode,id,token,damage))Commit(dead);
+     if(downed.Hit(now,episode,id,token,damage))Commit(downed);
      return;
    }
    // An unchanged state is still sent back, so a client acting on stale data resyncs.
